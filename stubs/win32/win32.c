@@ -2,7 +2,8 @@
    calls through P/Invoke; Mono has none of them on Linux. Atualizacao.dll.config maps those DLL
    names to this library. Where Linux has the same thing it is used: the volume id of the file
    system, unlink, the parent process id, the X pointer position. The cursor is a device: a plain
-   arrow is reported and drawn through libgdiplus, whose GdipGetDC hands out the Graphics itself. */
+   arrow is reported and drawn through libgdiplus, whose GdipGetDC hands out the Graphics itself
+   (a locked one, that DrawIcon unlocks while it draws). */
 #include <dlfcn.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -96,6 +97,8 @@ int DrawIcon(void *hdc, int x, int y, void *icon)
     int (*brush_free)(void *) = dlsym(gdiplus, "GdipDeleteBrush");
     int (*pen_new)(uint32_t, float, int, void **) = dlsym(gdiplus, "GdipCreatePen1");
     int (*pen_free)(void *) = dlsym(gdiplus, "GdipDeletePen");
+    int (*dc_get)(void *, void **) = dlsym(gdiplus, "GdipGetDC");
+    int (*dc_release)(void *, void *) = dlsym(gdiplus, "GdipReleaseDC");
     for (int i = 0; i < 14; i += 2) {
         points[i] = x + arrow[i];
         points[i + 1] = y + arrow[i + 1];
@@ -103,7 +106,10 @@ int DrawIcon(void *hdc, int x, int y, void *icon)
     void *brush, *pen;
     brush_new(0xFFFFFFFF, &brush);
     pen_new(0xFF000000, 1, 2 /* UnitPixel */, &pen);
+    /* the Graphics is locked while its DC is out: unlock it to draw, then lock it again */
+    dc_release(hdc, hdc);
     int ok = fill(hdc, brush, points, 7, 0) == 0 && draw(hdc, pen, points, 7) == 0;
+    dc_get(hdc, &hdc);
     brush_free(brush);
     pen_free(pen);
     return ok;
