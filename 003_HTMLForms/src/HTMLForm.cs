@@ -25,6 +25,7 @@ namespace HTMLForms
         /// </summary>
         public HTMLForm()
         {
+            InitializeComponent();
             //
             // Até a versão 11 do Internet Explorer, suporta html 5, css 3 e javascript.
             //
