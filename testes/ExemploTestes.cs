@@ -38,14 +38,17 @@ namespace Testes
             return Process.Start(inicio);
         }
 
-        /// <summary>Answers the next dialog of the example (its caption is the product name).</summary>
-        private static void Responder(string Tecla)
+        /// <summary>Answers the next dialog of the example (its caption is the product name); returns the
+        /// copies that were running while it was shown.</summary>
+        private static string Responder(string Tecla)
         {
             string janela = "";
             for (int i = 0; i < 600 && janela.Length == 0; i++, Thread.Sleep(100))
                 janela = Executar("xdotool", "search --onlyvisible --name ^Exemplo$").Split('\n')[0].Trim();
             Assert.NotEmpty(janela);
+            string copias = Copias();
             Executar("xdotool", "key --window " + janela + " " + Tecla);
+            return copias;
         }
 
         /// <summary>The command lines of the example's running copies.</summary>
@@ -82,8 +85,7 @@ namespace Testes
                 Assert.Equal(0, programa.ExitCode);
             }
             // the installed copy was started: under Mono its path never reads as the install folder, so it asks again
-            Responder("Escape");
-            Assert.Contains(Path.Combine(pasta, "sistema"), Copias());
+            Assert.Contains(Path.Combine(pasta, "sistema"), Responder("Escape"));
             CopiasAguardarFim();
             foreach (string arquivo in new[] { "exemplo.exe", "Atualizacao.dll", "HTMLForms.dll", "Newtonsoft.Json.dll", "recursos/pagina.html", "recursos/pagina.js" })
                 Assert.True(File.Exists(Path.Combine(instalada, arquivo)), arquivo);
@@ -125,8 +127,8 @@ namespace Testes
                     }
                     Assert.True(File.Exists(sistema + "/Vipsoft/Exemplo/Download/exemplo.exe"));
                     Assert.True(File.Exists(sistema + "/Vipsoft/Exemplo/Download/recursos/pagina.html"));
-                    Responder("Escape");            // the downloaded copy was started
-                    Assert.Contains(@"Exemplo\Download\exemplo.exe", Copias());
+                    // the downloaded copy was started
+                    Assert.Contains(@"Exemplo\Download\exemplo.exe", Responder("Escape"));
                     CopiasAguardarFim();
                 }
                 finally
