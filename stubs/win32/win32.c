@@ -15,8 +15,9 @@
 int GetVolumeInformationA(const char *root, char *name, uint32_t name_size, uint32_t *serial,
                           uint32_t *max_component, uint32_t *flags, char *fs_name, uint32_t fs_name_size)
 {
+    /* a drive letter has no meaning here: the root file system stands for it */
     struct statvfs st;
-    if (statvfs(root && root[0] == '/' ? root : "/", &st) != 0)
+    if ((!root || root[0] != '/' || statvfs(root, &st) != 0) && statvfs("/", &st) != 0)
         return 0;
     if (serial) *serial = (uint32_t)(st.f_fsid ^ (st.f_fsid >> 32));
     if (max_component) *max_component = (uint32_t)st.f_namemax;
