@@ -314,6 +314,14 @@ namespace SqlServidor
             return t.Tipo == 'i' ? t.Texto.Substring(1, t.Texto.Length - 2).Replace(t.Texto[0] == '[' ? "]]" : "\"\"", t.Texto[0] == '[' ? "]" : "\"") : t.Texto;
         }
 
+        /// <summary>The last part of a name written as schema.name or [db].[schema].[name].</summary>
+        private static int NomeUltimaParte(List<Ficha> f, int Inicio)
+        {
+            while (Inicio + 2 < f.Count && f[Inicio + 1].Texto == ".")
+                Inicio += 2;
+            return Inicio;
+        }
+
         private object Escalar(List<Ficha> Expressao, Variaveis v)
         {
             using (SqliteCommand cmd = _conexao.CreateCommand())
@@ -342,9 +350,7 @@ namespace SqlServidor
         private void ProcedimentoCriar(Instrucao Instrucao)
         {
             List<Ficha> f = Instrucao.Fichas;
-            int i = 2;
-            while (i + 2 < f.Count && f[i + 1].Texto == ".")
-                i += 2;
+            int i = NomeUltimaParte(f, 2);
             string nome = Nome(f[i]);
             int como = f.FindIndex(i + 1, t => t.Minusculo == "as");
             if (como < 0)
@@ -374,9 +380,7 @@ namespace SqlServidor
                 Instrucoes(Convert.ToString(Escalar(f.GetRange(2, fim - 2), v)), new Variaveis(), Saida);
                 return;
             }
-            int i = 1;
-            while (i + 2 < f.Count && f[i + 1].Texto == ".")
-                i += 2;
+            int i = NomeUltimaParte(f, 1);
             string nome = Nome(f[i]);
             string parametros, corpo;
             using (SqliteCommand cmd = _conexao.CreateCommand())

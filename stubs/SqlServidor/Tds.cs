@@ -58,7 +58,7 @@ namespace SqlServidor
                     {
                         case 0x12: Enviar(PreLoginResposta()); continue;
                         case 0x10: Login(dados, saida); break;
-                        case 0x01: _executor.Lote(Encoding.Unicode.GetString(dados, CabecalhosPular(dados), dados.Length - CabecalhosPular(dados)), new Variaveis(), saida); saida.Fechar(); break;
+                        case 0x01: _executor.Lote(Encoding.Unicode.GetString(dados.AsSpan(CabecalhosPular(dados))), new Variaveis(), saida); saida.Fechar(); break;
                         case 0x03: Rpc(dados, saida); saida.Fechar(); break;
                         case 0x06: saida.Done(0xFD, 0x20, 0); break;
                         default: saida.Erro(50000, "Pedido TDS não suportado: " + tipo); saida.Done(0xFD, 0x02, 0); break;
@@ -162,6 +162,7 @@ namespace SqlServidor
 
         private void Rpc(byte[] d, Tokens Saida)
         {
+            Saida.EmProcedimento = true;
             var leitor = new Leitor(d, CabecalhosPular(d));
             ushort nome = leitor.U16();
             bool executeSql = nome == 0xFFFF ? leitor.U16() == 10 : string.Equals(leitor.Texto(nome), "sp_executesql", StringComparison.OrdinalIgnoreCase);
@@ -175,14 +176,12 @@ namespace SqlServidor
             }
             if (!executeSql || valores.Count == 0)
             {
-                Saida.EmProcedimento = true;
                 Saida.Erro(50000, "Somente sp_executesql é suportado por RPC.");
                 return;
             }
             var variaveis = new Variaveis();
             for (int i = 2; i < valores.Count; i++)
                 variaveis[valores[i].Key] = valores[i].Value;
-            Saida.EmProcedimento = true;
             _executor.Lote(valores[0].Value.ToString(), variaveis, Saida);
         }
     }
