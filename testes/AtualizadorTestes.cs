@@ -62,11 +62,24 @@ namespace Testes
             resultados.Clear();
             AtualizacaoC.ScriptExecutar("vip", Servidor, banco, ref resultados, "select nome from Cidade where nome = @nome", new Dictionary<string, object> { { "nome", "Producao" } });
             Assert.Equal(1, resultados.Single().Rows.Count);
-            string xml = "";
+            string xml = null;
             AtualizacaoC.ScriptExecutar("vip", Servidor, banco, "select '<cidade>' union all select '</cidade>'", ref xml);
             Assert.Equal("<cidade></cidade>", xml);
             var erro = Assert.Throws<System.Data.SqlClient.SqlException>(() => AtualizacaoC.ScriptExecutar("vip", Servidor, banco, ref resultados, "exec NaoExiste"));
             Assert.Contains("NaoExiste", erro.Message);
+        }
+
+        [Fact]
+        public void ScriptComErroDesfeitoNaTransacao()
+        {
+            string banco = BancoNovo();
+            string script = "insert into AtualizacaoVersao (nuVersao, dhAlteracaoLog, cdUsuarioAlteracaoLog) values ('3.0', getdate(), 'x')" + Environment.NewLine +
+                "go" + Environment.NewLine + "exec NaoExiste";
+            var resultados = new List<DataTable>();
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => AtualizacaoC.ScriptExecutar("vip", Servidor, banco, ref resultados, script, null));
+            Assert.Null(AtualizacaoC.VersaoObter("vip", Servidor, banco));
+            Assert.Throws<System.Data.SqlClient.SqlException>(() => AtualizacaoC.ScriptExecutar("vip", Servidor, banco, ref resultados, script, null, false));
+            Assert.Equal("3.0", AtualizacaoC.VersaoObter("vip", Servidor, banco)["nuVersao"]);
         }
 
         [Fact]

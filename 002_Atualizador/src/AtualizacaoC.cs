@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
+using System.Configuration;
 using System.IO;
 using System.Windows.Forms;
 using System.Text.RegularExpressions;
@@ -163,149 +164,166 @@ namespace Atualizador
             // With "rem" no SqlConnection is opened; every batch goes through the remote client
             // instead.
             bool          isRemote      = Autenticacao == "rem";
+            SqlConnection conn          = null;
+            SqlTransaction transacao    = null;
             SqlCommand    cmd           = null;
 
-            if(!isRemote)
+            try
             {
-                var conn = new SqlConnection();
-                var csbPadrao = "Data Source={servidor};Initial Catalog={bancoDados};{autenticacaoCompleta}";
-                csbPadrao = csbPadrao.Replace("{servidor}", Servidor);
-                csbPadrao = csbPadrao.Replace("{bancoDados}", BancoDados);
-                switch(Autenticacao)
+                if(!isRemote)
                 {
-                    case "win":
-                        csbPadrao = csbPadrao.Replace("{autenticacaoCompleta}", "Integrated Security=SSPI;");
-                        break;
-                    default:
-                        // Any authentication other than "win" (including "vip") uses fixed SQL
-                        // login credentials.
-                        csbPadrao = csbPadrao.Replace("{autenticacaoCompleta}", "User Id=garvetra;Password=<senha>");
-                        break;
+                    conn = new SqlConnection();
+                    var csbPadrao = "Data Source={servidor};Initial Catalog={bancoDados};{autenticacaoCompleta}";
+                    csbPadrao = csbPadrao.Replace("{servidor}", Servidor);
+                    csbPadrao = csbPadrao.Replace("{bancoDados}", BancoDados);
+                    switch(Autenticacao)
+                    {
+                        case "win":
+                            csbPadrao = csbPadrao.Replace("{autenticacaoCompleta}", "Integrated Security=SSPI;");
+                            break;
+                        default:
+                            // Any authentication other than "win" (including "vip") uses the SQL
+                            // login of the program's settings (appSettings "SQLAutenticacao", as
+                            // "User Id=...;Password=...").
+                            csbPadrao = csbPadrao.Replace("{autenticacaoCompleta}", ConfigurationManager.AppSettings["SQLAutenticacao"]);
+                            break;
+                    }
+
+                    conn.ConnectionString = csbPadrao;
+                    conn.Open();
+
+                    cmd = new SqlCommand(null, conn);
+                    if(Transacao)
+                        cmd.Transaction = transacao = conn.BeginTransaction();
+                    // When no time limit is given, the local command timeout is 300 seconds.
+                    cmd.CommandTimeout = TempoLimite ?? 300;
                 }
 
-                conn.ConnectionString = csbPadrao;
-                conn.Open();
+                string SQL = null;
+                if(!string.IsNullOrEmpty(Arquivo))
+                    SQL = File.ReadAllText(Arquivo, Encoding.Default);
+                else
+                    SQL = Conteudo;
+                // Batches are separated by a line holding only "go" (lowercase, as the pattern is
+                // case-sensitive), with newlines on both sides; a "go" on the first or last line is
+                // not a separator and stays in the batch text.
+                string[] SSQL = Regex.Split(SQL, Environment.NewLine + @"go\s*" + Environment.NewLine);
+                DataSet   ds    = null;
+                foreach(string ss in SSQL)
+                {
+                    String s = ss;
+                    if(!String.IsNullOrWhiteSpace(s))
+                    {
+                        #region Preparar comando
+                        if(!isRemote)
+                        {
+                            {
+                                String[] linhasDoComando = s?.Split(new String[] { Environment.NewLine }, StringSplitOptions.None);
 
-                cmd = new SqlCommand(null, conn);
-                // When no time limit is given, the local command timeout is 300 seconds.
-                cmd.CommandTimeout = TempoLimite ?? 300;
+                                // The whole line must equal "use acesso" ignoring case, but only the
+                                // exact spellings "use acesso" and "use Acesso" followed by a newline
+                                // are replaced; other casings keep the literal database name.
+                                if(linhasDoComando.Any(linha => linha.ToLower() == "use acesso"))
+                                {
+                                    // BancoAcesso falls back to "acesso", so without an access
+                                    // database name the batch runs against that literal name,
+                                    // bracketed.
+                                    s = s.Replace("use acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
+                                    s = s.Replace("use Acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
+                                }
+                            }
+                            cmd.CommandText = s;
+                        }
+                        if(!isRemote && Parametros != null)
+                        {
+                            // The command is reused for each batch: its parameters are set anew.
+                            cmd.Parameters.Clear();
+                            foreach(KeyValuePair<string, object> kv in Parametros)
+                                cmd.Parameters.Add(new SqlParameter(kv.Key, kv.Value));
+                        }
+                        #endregion
+                        #region Executar
+                        if(!isRemote)
+                        {
+                            DataSet ds1 = new DataSet();
+                            using(var da = new SqlDataAdapter(cmd))
+                                da.Fill(ds1);
+                            ds = ds1;
+                        }
+                        else
+                        {
+                            string chaveRemota = null;
+                            string senhaRemota = null;
+                            var split = Servidor.Split(',');
+                            chaveRemota = split[0];
+                            // For remote access Servidor holds "key,password"; with no comma the
+                            // password of the program's settings (appSettings "ConexaoRemotaSenha") is used.
+                            senhaRemota = split.Length > 1 ? split[1] : ConfigurationManager.AppSettings["ConexaoRemotaSenha"];
+                            var cliente = new Cliente((ConexaoRemota.Negocio.Servidor.ConexaoDados)null) { Chave = chaveRemota, Senha = senhaRemota };
+
+                            cliente.TarefaProgressoAlterou += _Cliente_TarefaProgressoAlterou;
+                            string sqlFormatar = Cliente.SQLComandoFormatar(s, Parametros);
+                            if(sqlFormatar.ToLower().Trim() == "use acesso" || sqlFormatar.ToLower().StartsWith("use acesso" + Environment.NewLine))
+                            {
+                                // A remote batch that starts with "use acesso" switches BancoDados for
+                                // this batch and all later batches of the same call, because the
+                                // variable is the method parameter and is not reset.
+                                BancoDados = BancoAcesso??"acesso";
+                                if(sqlFormatar.ToLower().StartsWith("use acesso" + Environment.NewLine))
+                                {
+                                    sqlFormatar = sqlFormatar.Replace("use acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
+                                    sqlFormatar = sqlFormatar.Replace("use Acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
+                                }
+                            }
+                            // The remote side receives one text: a "use" of the target database, then
+                            // the batch wrapped in exec('...') with single quotes doubled, so a batch
+                            // with quotes stays a single string literal.
+                            string sqlFinal    = String.Format("use {0}", NomeProtegido(BancoDados)) + Environment.NewLine + Environment.NewLine + "exec ('" + sqlFormatar.Replace("'","''") + "')";
+                            Cliente.TarefaExecutada te;
+                            try
+                            {
+                                te = cliente.TarefaUnitariaSincronaExecutar("SQL", sqlFinal, TempoLimite, (Cliente.TarefaAdicionouMetodo)null, false, 0.1f);
+                                // The handler is removed on both success and failure so the static
+                                // event does not keep the client alive or fire twice on later calls.
+                                cliente.TarefaProgressoAlterou -= _Cliente_TarefaProgressoAlterou;
+                            }
+                            catch
+                            {
+                                cliente.TarefaProgressoAlterou -= _Cliente_TarefaProgressoAlterou;
+                                throw;
+                            }
+                            if(te != null) ds = te.Resultado;
+                        }
+
+                        if(ds != null)
+                        {
+                            // Tables are appended to Resultados; without it (the XML overload) each
+                            // table overwrites XMLResultado with the concatenated first column of its
+                            // rows, so only the last table of the last batch remains.
+                            foreach(DataTable dt in ds.Tables)
+                                if(Resultados != null) Resultados.Add(dt);
+                                else
+                                {
+                                    StringBuilder src = new StringBuilder();
+                                    // The first column is cast to string, so a non-string or DBNull
+                                    // value there throws.
+                                    foreach(DataRow dr in dt.Rows) if(dr.ItemArray.Length != 0) src.Append((string)dr.ItemArray[0]);
+                                    XMLResultado = src.ToString();
+                                }
+                        }
+                        #endregion
+                    }
+                }
+                // With Transacao the batches of a local script run in one transaction, committed
+                // only after the last one.
+                transacao?.Commit();
             }
-
-            string SQL = null;
-            if(!string.IsNullOrEmpty(Arquivo))
-                SQL = File.ReadAllText(Arquivo, Encoding.Default);
-            else
-                SQL = Conteudo;
-            // Batches are separated by a line holding only "go" (lowercase, as the pattern is
-            // case-sensitive), with newlines on both sides; a "go" on the first or last line is
-            // not a separator and stays in the batch text.
-            string[] SSQL = Regex.Split(SQL, Environment.NewLine + @"go\s*" + Environment.NewLine);
-            DataSet   ds    = null;
-            foreach(string ss in SSQL)
+            finally
             {
-                String s = ss;
-                if(!String.IsNullOrWhiteSpace(s))
-                {
-                    #region Preparar comando
-                    if(!isRemote)
-                    {
-                        {
-                            String[] linhasDoComando = s?.Split(new String[] { Environment.NewLine }, StringSplitOptions.None);
-
-                            // The whole line must equal "use acesso" ignoring case, but only the
-                            // exact spellings "use acesso" and "use Acesso" followed by a newline
-                            // are replaced; other casings keep the literal database name.
-                            if(linhasDoComando.Any(linha => linha.ToLower() == "use acesso"))
-                            {
-                                // BancoAcesso falls back to "acesso", so without an access
-                                // database name the batch runs against that literal name,
-                                // bracketed.
-                                s = s.Replace("use acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
-                                s = s.Replace("use Acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
-                            }
-                        }
-                        cmd.CommandText = s;
-                    }
-                    if(!isRemote && Parametros != null)
-                    {
-                        // Parameters are added again for each batch on the same command, so a
-                        // script with more than one batch and a non-null Parametros repeats the
-                        // same names on the command.
-                        foreach(KeyValuePair<string, object> kv in Parametros)
-                            cmd.Parameters.Add(new SqlParameter(kv.Key, kv.Value));
-                    }
-                    #endregion
-                    #region Executar
-                    if(!isRemote)
-                    {
-                        DataSet ds1 = new DataSet();
-                        var     da  = new SqlDataAdapter(cmd);
-                        da.Fill(ds1);
-                        ds = ds1;
-                    }
-                    else
-                    {
-                        string chaveRemota = null;
-                        string senhaRemota = null;
-                        var split = Servidor.Split(',');
-                        chaveRemota = split[0];
-                        // For remote access Servidor holds "key,password"; with no comma a default
-                        // password is used.
-                        senhaRemota = split.Length > 1 ? split[1] : "<senha-remota>";
-                        var cliente = new Cliente((ConexaoRemota.Negocio.Servidor.ConexaoDados)null) { Chave = chaveRemota, Senha = senhaRemota };
-
-                        cliente.TarefaProgressoAlterou += _Cliente_TarefaProgressoAlterou;
-                        string sqlFormatar = Cliente.SQLComandoFormatar(s, Parametros);
-                        if(sqlFormatar.ToLower().Trim() == "use acesso" || sqlFormatar.ToLower().StartsWith("use acesso" + Environment.NewLine))
-                        {
-                            // A remote batch that starts with "use acesso" switches BancoDados for
-                            // this batch and all later batches of the same call, because the
-                            // variable is the method parameter and is not reset.
-                            BancoDados = BancoAcesso??"acesso";
-                            if(sqlFormatar.ToLower().StartsWith("use acesso" + Environment.NewLine))
-                            {
-                                sqlFormatar = sqlFormatar.Replace("use acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
-                                sqlFormatar = sqlFormatar.Replace("use Acesso" + Environment.NewLine, "use " + NomeProtegido(BancoAcesso ?? "acesso") + Environment.NewLine);
-                            }
-                        }
-                        // The remote side receives one text: a "use" of the target database, then
-                        // the batch wrapped in exec('...') with single quotes doubled, so a batch
-                        // with quotes stays a single string literal.
-                        string sqlFinal    = String.Format("use {0}", NomeProtegido(BancoDados)) + Environment.NewLine + Environment.NewLine + "exec ('" + sqlFormatar.Replace("'","''") + "')";
-                        Cliente.TarefaExecutada te;
-                        try
-                        {
-                            te = cliente.TarefaUnitariaSincronaExecutar("SQL", sqlFinal, TempoLimite, (Cliente.TarefaAdicionouMetodo)null, false, 0.1f);
-                            // The handler is removed on both success and failure so the static
-                            // event does not keep the client alive or fire twice on later calls.
-                            cliente.TarefaProgressoAlterou -= _Cliente_TarefaProgressoAlterou;
-                        }
-                        catch
-                        {
-                            cliente.TarefaProgressoAlterou -= _Cliente_TarefaProgressoAlterou;
-                            throw;
-                        }
-                        if(te != null) ds = te.Resultado;
-                    }
-
-                    if(ds != null)
-                    {
-                        // When XMLResultado is non-null, each table overwrites it with the
-                        // concatenated first column of its rows, so only the last table of the
-                        // last batch remains; otherwise tables are appended to Resultados.
-                        foreach(DataTable dt in ds.Tables)
-                            if(XMLResultado == null) Resultados.Add(dt);
-                            else
-                            {
-                                StringBuilder src = new StringBuilder();
-                                // The first column is cast to string, so a non-string or DBNull
-                                // value there throws.
-                                foreach(DataRow dr in dt.Rows) if(dr.ItemArray.Length != 0) src.Append((string)dr.ItemArray[0]);
-                                XMLResultado = src.ToString();
-                            }
-                    }
-                    #endregion
-                }
+                // The connection goes back to the pool; an uncommitted transaction is rolled back.
+                transacao?.Dispose();
+                cmd?.Dispose();
+                conn?.Dispose();
             }
             // Returns the file path given, or null when the script came from Conteudo.
             return Arquivo;

@@ -165,28 +165,78 @@ namespace SqlServidor
         private SqliteConnection _conexao;
         private string _banco;
         public string BancoLogin;
+        /// <summary>The databases used while a transaction is open: each one takes part in it.</summary>
+        private readonly Dictionary<string, SqliteConnection> _transacionadas = new Dictionary<string, SqliteConnection>(StringComparer.OrdinalIgnoreCase);
+        private bool _emTransacao;
+        public long TransacaoNumero;
 
         public Executor(string Pasta)
         {
             _pasta = Pasta;
         }
 
-        public void Dispose() => _conexao?.Dispose();
+        public void Dispose()
+        {
+            TransacaoEncerrar(false);
+            _conexao?.Dispose();
+        }
 
         public void BancoUsar(string Nome, Tokens Saida)
         {
             if (_conexao != null && string.Equals(Nome, _banco, StringComparison.OrdinalIgnoreCase))
                 return;
-            _conexao?.Dispose();
-            _conexao = new SqliteConnection("Data Source=" + Path.Combine(_pasta, Nome.ToLowerInvariant() + ".db"));
-            _conexao.Open();
-            using (var cmd = _conexao.CreateCommand())
+            if (!_transacionadas.ContainsValue(_conexao))
+                _conexao?.Dispose();
+            if (!_transacionadas.TryGetValue(Nome, out _conexao))
             {
-                cmd.CommandText = "create table if not exists sqlserver_procedimentos (nome text primary key collate nocase, parametros text, corpo text)";
-                cmd.ExecuteNonQuery();
+                _conexao = new SqliteConnection("Data Source=" + Path.Combine(_pasta, Nome.ToLowerInvariant() + ".db"));
+                _conexao.Open();
+                Comando("create table if not exists sqlserver_procedimentos (nome text primary key collate nocase, parametros text, corpo text)");
+                TransacaoJuntar(Nome);
             }
             Saida?.BancoAlterado(Nome, _banco ?? "");
             _banco = Nome;
+        }
+
+        private void Comando(string Sql)
+        {
+            using (var cmd = _conexao.CreateCommand())
+            {
+                cmd.CommandText = Sql;
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        private void TransacaoJuntar(string Nome)
+        {
+            if (!_emTransacao)
+                return;
+            Comando("begin");
+            _transacionadas[Nome] = _conexao;
+        }
+
+        public void TransacaoIniciar()
+        {
+            _emTransacao = true;
+            TransacaoNumero++;
+            TransacaoJuntar(_banco);
+        }
+
+        /// <summary>Commits or rolls back the open transaction in every database it used.</summary>
+        public void TransacaoEncerrar(bool Confirmar)
+        {
+            foreach (SqliteConnection conexao in _transacionadas.Values)
+            {
+                using (var cmd = conexao.CreateCommand())
+                {
+                    cmd.CommandText = Confirmar ? "commit" : "rollback";
+                    cmd.ExecuteNonQuery();
+                }
+                if (conexao != _conexao)
+                    conexao.Dispose();
+            }
+            _transacionadas.Clear();
+            _emTransacao = false;
         }
 
         /// <summary>Runs a batch; the first error ends it and goes to the client.</summary>

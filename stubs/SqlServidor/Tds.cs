@@ -1,6 +1,6 @@
 // Stand-in for SQL Server: a TDS 7.4 listener on 127.0.0.1 (port 1433 unless given) that speaks what
 // Mono's SqlClient sends (PRELOGIN without encryption, LOGIN7 with any SQL login, SQL batches, RPC
-// sp_executesql) and hands the statements to SQLite, one database file per database name.
+// sp_executesql, begin/commit/rollback of a local transaction) and hands the statements to SQLite, one database file per database name.
 // Usage: dotnet SqlServidor.dll [port] [folder of the database files]
 using System;
 using System.Collections.Generic;
@@ -52,8 +52,11 @@ namespace SqlServidor
                 while (MensagemLer(out byte tipo, out byte situacao, out byte[] dados))
                 {
                     var saida = new Tokens();
-                    if ((situacao & 0x18) != 0)     // RESETCONNECTION: back to the login's database
+                    if ((situacao & 0x18) != 0)     // RESETCONNECTION: back to the login's database, open transaction rolled back
+                    {
+                        _executor.TransacaoEncerrar(false);
                         _executor.BancoUsar(_executor.BancoLogin, null);
+                    }
                     switch (tipo)
                     {
                         case 0x12: Enviar(PreLoginResposta()); continue;
@@ -61,6 +64,7 @@ namespace SqlServidor
                         case 0x01: _executor.Lote(Encoding.Unicode.GetString(dados.AsSpan(CabecalhosPular(dados))), new Variaveis(), saida); saida.Fechar(); break;
                         case 0x03: Rpc(dados, saida); saida.Fechar(); break;
                         case 0x06: saida.Done(0xFD, 0x20, 0); break;
+                        case 0x0E: Transacao(dados, saida); break;
                         default: saida.Erro(50000, "Pedido TDS não suportado: " + tipo); saida.Done(0xFD, 0x02, 0); break;
                     }
                     Enviar(saida.Bytes());
@@ -158,6 +162,26 @@ namespace SqlServidor
         private static int CabecalhosPular(byte[] Dados)
         {
             return (int)BitConverter.ToUInt32(Dados, 0);      // ALL_HEADERS: its total length comes first
+        }
+
+        /// <summary>Transaction manager request: begin (5), commit (7) or rollback (8) of a local transaction.</summary>
+        private void Transacao(byte[] d, Tokens Saida)
+        {
+            ushort pedido = BitConverter.ToUInt16(d, CabecalhosPular(d));
+            byte[] descritor = BitConverter.GetBytes(_executor.TransacaoNumero);
+            if (pedido == 5)
+            {
+                _executor.TransacaoIniciar();
+                Saida.Ambiente(8, BitConverter.GetBytes(_executor.TransacaoNumero), new byte[0]);
+            }
+            else if (pedido == 7 || pedido == 8)
+            {
+                _executor.TransacaoEncerrar(pedido == 7);
+                Saida.Ambiente((byte)(pedido == 7 ? 9 : 10), new byte[0], descritor);
+            }
+            else
+                Saida.Erro(50000, "Pedido de transação não suportado: " + pedido);
+            Saida.Done(0xFD, (ushort)(Saida.Falhou ? 0x02 : 0), 0);
         }
 
         private void Rpc(byte[] d, Tokens Saida)
