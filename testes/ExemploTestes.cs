@@ -74,9 +74,6 @@ namespace Testes
             string pasta = PastaTemporaria(), origem = Path.Combine(pasta, "origem"), instalada = Path.Combine(pasta, "sistema", "Vipsoft", "Exemplo");
             Executar("cp", $"-r \"{Exemplo}\" \"{origem}\"");
             Directory.CreateDirectory(Path.Combine(pasta, "Desktop"));
-            Directory.CreateDirectory(instalada);
-            // the .exe.config of an earlier install: kept, and patched for high DPI
-            File.WriteAllText(Path.Combine(instalada, "exemplo.exe.config"), "<configuration>\n</configuration>\n");
             var ambiente = new Dictionary<string, string> { { "HOME", pasta }, { "SYSTEMDRIVE", Path.Combine(pasta, "sistema") }, { "MONO_IOMAP", "all" } };
             using (Process programa = Iniciar("mono", $"\"{origem}/exemplo.exe\"", ambiente))
             {
@@ -89,7 +86,10 @@ namespace Testes
             CopiasAguardarFim();
             foreach (string arquivo in new[] { "exemplo.exe", "Atualizacao.dll", "HTMLForms.dll", "Newtonsoft.Json.dll", "recursos/pagina.html", "recursos/pagina.js" })
                 Assert.True(File.Exists(Path.Combine(instalada, arquivo)), arquivo);
-            Assert.Contains("<add key=\"DpiAwareness\" value=\"PerMonitorV2\"/>", File.ReadAllText(Path.Combine(instalada, "exemplo.exe.config")));
+            // the .exe.config is copied, then patched for high DPI
+            string config = File.ReadAllText(Path.Combine(instalada, "exemplo.exe.config"));
+            Assert.Contains("<supportedRuntime", config);
+            Assert.Contains("<add key=\"DpiAwareness\" value=\"PerMonitorV2\"/>", config);
             // StartMenu is an empty folder name under Mono: the menu folder lands at the root
             foreach (string atalho in new[] { Path.Combine(pasta, "Desktop", "Exemplo.lnk"), "/Exemplo/Exemplo.lnk" })
             {
@@ -115,7 +115,7 @@ namespace Testes
             livre.Start();
             int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
             livre.Stop();
-            using (Process servidor = Iniciar("python3", $"\"{Raiz}/stubs/servidor_atualizacao.py\" {porta} \"{pasta}/servidor\"", new Dictionary<string, string>()))
+            using (Process servidor = Iniciar("python3", $"\"{Raiz}/stubs/servidor_atualizacao.py\" {porta} \"{pasta}/servidor\" \"{Environment.GetEnvironmentVariable("TESTE_CERTIFICADO")}\" \"{Environment.GetEnvironmentVariable("TESTE_CHAVE")}\"", new Dictionary<string, string>()))
             {
                 try
                 {

@@ -40,12 +40,15 @@ namespace Testes
             // a program's base directory ends with its separator; the test host's does not
             string pasta = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "/";
             Directory.CreateDirectory(pasta + "recursos");
-            File.WriteAllText(pasta + "recursos/teste.html", "<script src=\"./a.js\"></script><link href=\"./a.css\" /><img src=\"http://x/b.png\" />");
+            string pagina = "<script src=\"./a.js\"></script><link href=\"./a.css\" /><img src=\"http://x/b.png\" />";
+            File.WriteAllText(pasta + "recursos/teste.html", pagina);
             AppDomain dominio = AppDomain.CreateDomain("pagina", null, new AppDomainSetup { ApplicationBase = pasta });
             dominio.DoCallBack(PaginaCarregar);
             AppDomain.Unload(dominio);
             string inicio = "file:///" + pasta + "recursos/";
-            Assert.Equal($"<script src=\"{inicio}a.js\"></script><link href=\"{inicio}a.css\" /><img src=\"http://x/b.png\" />", File.ReadAllText(pasta + "recursos/teste.html"));
+            Assert.Equal($"<script src=\"{inicio}a.js\"></script><link href=\"{inicio}a.css\" /><img src=\"http://x/b.png\" />", File.ReadAllText(Path.Combine(Path.GetTempPath(), "teste.html")));
+            // the page itself is left as it was, for the next load from wherever the program then is
+            Assert.Equal(pagina, File.ReadAllText(pasta + "recursos/teste.html"));
             using (RegistryKey chave = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Internet Explorer\Main\FeatureControl\FEATURE_BROWSER_EMULATION"))
                 Assert.Equal(11001, chave.GetValue(Path.GetFileName(Application.ExecutablePath)));
         }

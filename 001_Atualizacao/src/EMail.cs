@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.Mail;
 using System.Net;
+using System.Configuration;
 
 
 namespace Atualizacao
@@ -38,9 +39,10 @@ namespace Atualizacao
 
         public static void ContatoEMailEnviar(string Titulo, string Corpo, string[] Destinatarios, string[] Copias = null, string[] CopiasOcultas = null, string[] Anexos = null)
         {
-            // Sends from the default contact address, which also serves as the SMTP login user.
-            // Uses port 587 without SSL, with an HTML body.
-            EMailEnviar("mail.garvetra.example", 587, false, ContatoEMailPadraoObter(), "SMTP_PASSWORD", Titulo, Corpo, true, Destinatarios, Copias, CopiasOcultas, Anexos);
+            // Sends from the default contact address, which also serves as the SMTP login user, with
+            // the password of the program's settings (appSettings "ContatoEMailSenha").
+            // Uses port 587 with SSL (STARTTLS), with an HTML body.
+            EMailEnviar("mail.garvetra.example", 587, true, ContatoEMailPadraoObter(), ConfigurationManager.AppSettings["ContatoEMailSenha"], Titulo, Corpo, true, Destinatarios, Copias, CopiasOcultas, Anexos);
         }
 
 
@@ -77,7 +79,16 @@ namespace Atualizacao
             // A null port falls back to 25.
             c.Port = (SMTPPorta == null ? 25 : SMTPPorta.GetValueOrDefault());
             c.EnableSsl = SMTPSSL;
-            c.Send(a);
+            try
+            {
+                c.Send(a);
+            }
+            finally
+            {
+                // releases the attached files and the connection
+                a.Dispose();
+                c.Dispose();
+            }
         }
 
     }

@@ -17,6 +17,7 @@ namespace Atualizacao
     {
         private static frmProgresso _progresso;
         private static bool _progressoFinalizou;
+        private static Exception _downloadErro;
 
         /// <summary>
         /// Instalar ou atualizar software
@@ -96,9 +97,16 @@ namespace Atualizacao
                     if (System.IO.File.Exists(exeDestinoInfo))	// à parte para poder ignorar caso o .exe esteja aberto
                         System.IO.File.Delete(exeDestinoInfo);
                     Util.ArquivoCopiarDesbloquear(ExeOrigemInfo.FullName, exeDestinoInfo, true);
+                    if (ConfigAcao != null)
+                        ConfigAcao(configExeOrigem, configExeDestino);
+                    else
+                    {
+                        if (!System.IO.File.Exists(configExeDestino))		// default / por padrão copiar
+                            Util.ArquivoCopiarDesbloquear(configExeOrigem, configExeDestino, true);
+                    }
                     if (DPIAltoReconfigurar && System.IO.File.Exists(configExeDestino))
                     {
-                        // parche para o .exe.config reconhecer DPI alto
+                        // parche para o .exe.config reconhecer DPI alto, depois de copiado
                         List<string> linhas = File.ReadAllLines(configExeDestino, Encoding.UTF8).ToList();
                         if (!linhas.Any(linha => linha.Contains("<System.Windows.Forms.ApplicationConfigurationSection>")))
                         {
@@ -109,18 +117,11 @@ namespace Atualizacao
                             File.WriteAllLines(configExeDestino, linhas, Encoding.UTF8);
                         }
                     }
-                    if (ConfigAcao != null)
-                        ConfigAcao(configExeOrigem, configExeDestino);
-                    else
-                    {
-                        if (!System.IO.File.Exists(configExeDestino))		// default / por padrão copiar
-                            Util.ArquivoCopiarDesbloquear(configExeOrigem, configExeDestino, true);
-                    }
                     var exeInfo = new FileInfo(exeDestinoInfo);
                     ShellLink link = new ShellLink();
                     string Desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                     string StartMenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
-                    foreach (var atalho in Atalhos)
+                    foreach (var atalho in Atalhos ?? new List<Atalho>())
                     {
                         link.Path = !string.IsNullOrWhiteSpace(atalho.ExeArquivoNome) ? exeInfo.DirectoryName + @"\" + atalho.ExeArquivoNome : exeInfo.FullName;
                         link.WorkingDirectory = exeInfo.DirectoryName;
@@ -173,7 +174,7 @@ namespace Atualizacao
 
         private static string GarvetraUrlBaseObter()
         {
-            string conteudo = new WebClient().DownloadString("http://www.updates.example/conteudo?assunto=conexaoremotarota");
+            string conteudo = new WebClient().DownloadString("https://www.updates.example/conteudo?assunto=conexaoremotarota");
             string[] partes = conteudo.Split(';');
             string prefixo = "approta:";
             string urlBase = null;
@@ -197,12 +198,13 @@ namespace Atualizacao
             string[] urlDecompor = link.Split(new string[] { "/" }, StringSplitOptions.None);
             string arqNome = urlDecompor[urlDecompor.Length - 1];
             WebClient cliente = new WebClient();
-            cliente.OpenRead(link);
+            cliente.OpenRead(link).Close();
             string DateHeader = cliente.ResponseHeaders["Date"];
             string LastModifiedHeader = cliente.ResponseHeaders["Last-Modified"];
             DateTime.TryParse(DateHeader, out DateTime XFileDate);
             DateTime.TryParse(LastModifiedHeader, out DateTime XFileModified);
-            XFileModified = XFileModified.AddMinutes(-1);
+            if (XFileModified != DateTime.MinValue)
+                XFileModified = XFileModified.AddMinutes(-1);
             if (XFileModified > ExeInfo.LastWriteTime.AddMinutes(MinutosCompensacaoDownVerificacao))
             {
                 DialogResult resp = Util.MensagemExibir("Há uma nova versão do software disponível, deseja baixá-la automaticamente?" + Environment.NewLine +
@@ -227,10 +229,14 @@ namespace Atualizacao
                     () => Application.DoEvents(), 0.1f);
                 if (!_progressoFinalizou)	// timeout
                 {
+                    cliente.CancelAsync();
+                    _progresso.Close();
                     Util.MensagemExibir("O tempo limite de " + minutosTimeout.ToString() + " minutos para o download foi atingido! O download foi abortado.", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return null;
                 }
                 _progresso.Close();
+                if (_downloadErro != null)	// download interrompido ou recusado pelo servidor
+                    throw _downloadErro;
                 string Exe = ArqDir + @"\" + ExeInfo.Name;
                 Util.Descompactar(ZipLocal, ArqDir);
                 return Exe;
@@ -241,6 +247,7 @@ namespace Atualizacao
 
 		private static void cliente_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            _downloadErro = e.Error;
             _progressoFinalizou = true;
         }
 

@@ -60,11 +60,12 @@ namespace HTMLForms
             htmlArquivoCompletoConteudo = htmlArquivoCompletoConteudo.Replace($"src=\"./", $"src=\"file:///{aplicativoDiretorio.Replace($"\\", $"/")}recursos/");
             htmlArquivoCompletoConteudo = htmlArquivoCompletoConteudo.Replace($"href=\"./", $"href=\"file:///{aplicativoDiretorio.Replace($"\\", $"/")}recursos/");
 
-            // The rewritten page overwrites the original file, so later loads find nothing left to
-            // replace and keep the paths from the first run.
-            File.WriteAllText(arquivo, htmlArquivoCompletoConteudo);
+            // The rewritten page goes to a copy in the temporary folder: the original keeps its
+            // relative paths, so each load follows the application's folder, which may be read-only.
+            string paginaTemporaria = Path.Combine(Path.GetTempPath(), HTMLArquivo);
+            File.WriteAllText(paginaTemporaria, htmlArquivoCompletoConteudo);
 
-            string htmlArquivoCompleto = $"file:///{arquivo.Replace(@"\", @"/")}";
+            string htmlArquivoCompleto = $"file:///{paginaTemporaria.Replace(@"\", @"/")}";
             _Navegador.Navigate(htmlArquivoCompleto);
         }
 
