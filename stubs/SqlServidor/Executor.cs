@@ -167,7 +167,6 @@ namespace SqlServidor
         public string BancoLogin;
         /// <summary>The databases used while a transaction is open: each one takes part in it.</summary>
         private readonly Dictionary<string, SqliteConnection> _transacionadas = new Dictionary<string, SqliteConnection>(StringComparer.OrdinalIgnoreCase);
-        private bool _emTransacao;
         public long TransacaoNumero;
 
         public Executor(string Pasta)
@@ -191,16 +190,17 @@ namespace SqlServidor
             {
                 _conexao = new SqliteConnection("Data Source=" + Path.Combine(_pasta, Nome.ToLowerInvariant() + ".db"));
                 _conexao.Open();
-                Comando("create table if not exists sqlserver_procedimentos (nome text primary key collate nocase, parametros text, corpo text)");
-                TransacaoJuntar(Nome);
+                Comando(_conexao, "create table if not exists sqlserver_procedimentos (nome text primary key collate nocase, parametros text, corpo text)");
+                if (_transacionadas.Count > 0)
+                    TransacaoJuntar(Nome);
             }
             Saida?.BancoAlterado(Nome, _banco ?? "");
             _banco = Nome;
         }
 
-        private void Comando(string Sql)
+        private static void Comando(SqliteConnection Conexao, string Sql)
         {
-            using (var cmd = _conexao.CreateCommand())
+            using (var cmd = Conexao.CreateCommand())
             {
                 cmd.CommandText = Sql;
                 cmd.ExecuteNonQuery();
@@ -209,15 +209,12 @@ namespace SqlServidor
 
         private void TransacaoJuntar(string Nome)
         {
-            if (!_emTransacao)
-                return;
-            Comando("begin");
+            Comando(_conexao, "begin");
             _transacionadas[Nome] = _conexao;
         }
 
         public void TransacaoIniciar()
         {
-            _emTransacao = true;
             TransacaoNumero++;
             TransacaoJuntar(_banco);
         }
@@ -227,16 +224,11 @@ namespace SqlServidor
         {
             foreach (SqliteConnection conexao in _transacionadas.Values)
             {
-                using (var cmd = conexao.CreateCommand())
-                {
-                    cmd.CommandText = Confirmar ? "commit" : "rollback";
-                    cmd.ExecuteNonQuery();
-                }
+                Comando(conexao, Confirmar ? "commit" : "rollback");
                 if (conexao != _conexao)
                     conexao.Dispose();
             }
             _transacionadas.Clear();
-            _emTransacao = false;
         }
 
         /// <summary>Runs a batch; the first error ends it and goes to the client.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: a TDS 7.4 listener on 127.0.0.1 (port 1433 unless given) that speaks what
 // Mono's SqlClient sends (PRELOGIN without encryption, LOGIN7 with any SQL login, SQL batches, RPC
-// sp_executesql, begin/commit/rollback of a local transaction) and hands the statements to SQLite, one database file per database name.
+// sp_executesql, begin/commit/rollback of a local transaction) and hands the statements to SQLite,
+// one database file per database name.
 // Usage: dotnet SqlServidor.dll [port] [folder of the database files]
 using System;
 using System.Collections.Generic;
