@@ -32,7 +32,7 @@ namespace Atualizacao
                 gfxScreenshot.CopyFromScreen(x, y, 0, 0, screenshot.Size, CopyPixelOperation.SourceCopy);
                 // CopyFromScreen leaves out the mouse cursor, so it is drawn onto the copy
                 // afterwards to appear on top.
-                if (cursor) TelaCapturaraMouseCursorAdic(gfxScreenshot);
+                if (cursor) TelaCapturarMouseCursorAdic(gfxScreenshot);
             }
             return screenshot;
         }
@@ -41,19 +41,19 @@ namespace Atualizacao
         /// Draws the current cursor at its screen position. That position is not shifted by the
         /// capture origin, so it only lands in the right place when the capture starts at (0, 0).
         /// </summary>
-        private static void TelaCapturaraMouseCursorAdic(Graphics g)
+        private static void TelaCapturarMouseCursorAdic(Graphics g)
         {
-                Desenho.User32.CURSORINFO cursorInfo = new Desenho.User32.CURSORINFO();//Create CURSORINFO
-                cursorInfo.cbSize = Marshal.SizeOf(typeof(Desenho.User32.CURSORINFO));
-                if (Desenho.User32.GetCursorInfo(out cursorInfo))
+                User32.CURSORINFO cursorInfo = new User32.CURSORINFO();//Create CURSORINFO
+                cursorInfo.cbSize = Marshal.SizeOf(typeof(User32.CURSORINFO));
+                if (User32.GetCursorInfo(out cursorInfo))
                 {
                     // A hidden cursor has a flags value other than CURSOR_SHOWING, and then
                     // nothing is drawn.
-                    if (cursorInfo.flags == Desenho.User32.CURSOR_SHOWING)
+                    if (cursorInfo.flags == User32.CURSOR_SHOWING)
                     {
-                        IntPtr hCursor = Desenho.User32.CopyIcon(cursorInfo.hCursor);
-                        Desenho.User32.ICONINFO icon = new Desenho.User32.ICONINFO();
-                        if (Desenho.User32.GetIconInfo(hCursor, out icon))
+                        IntPtr hCursor = User32.CopyIcon(cursorInfo.hCursor);
+                        User32.ICONINFO icon = new User32.ICONINFO();
+                        if (User32.GetIconInfo(hCursor, out icon))
                         {
                             // The hotspot is the cursor's active pixel, so the icon's corner sits
                             // that far up and left. Example: pointer at (500, 300) with hotspot
@@ -62,20 +62,18 @@ namespace Atualizacao
                             int cursorY = cursorInfo.ptScreenPos.y - icon.yHotspot;
                             // GetHdc locks the Graphics object; ReleaseHdc must come before any
                             // further drawing on g.
-                            Desenho.User32.DrawIcon(g.GetHdc(), cursorX, cursorY, cursorInfo.hCursor);
+                            User32.DrawIcon(g.GetHdc(), cursorX, cursorY, cursorInfo.hCursor);
                             g.ReleaseHdc();
-                            bool ret = false;
-
                             if (cursorInfo.hCursor != System.IntPtr.Zero)
-                                ret = Desenho.User32.DeleteObject(cursorInfo.hCursor);
+                                User32.DeleteObject(cursorInfo.hCursor);
                             if (hCursor != System.IntPtr.Zero)
-                                ret = Desenho.User32.DestroyIcon(hCursor);
+                                User32.DestroyIcon(hCursor);
                             // GetIconInfo creates mask and color bitmaps that the caller must
                             // delete. hbmColor is zero for monochrome cursors, hence the checks.
                             if (icon.hbmColor != System.IntPtr.Zero)
-                                ret = Desenho.User32.DeleteObject(icon.hbmColor);
+                                User32.DeleteObject(icon.hbmColor);
                             if (icon.hbmMask != System.IntPtr.Zero)
-                                ret = Desenho.User32.DeleteObject(icon.hbmMask);
+                                User32.DeleteObject(icon.hbmMask);
                         }
                     }
                 }
@@ -204,7 +202,7 @@ namespace Atualizacao
         public static double ImagensIgualdade(Bitmap Imagem1, Bitmap Imagem2, byte Percentagem = 100, int PixelPulo = 1)
         {
             long qtdIguais = 0;
-            long qtdDifentes = 0;
+            long qtdDiferentes = 0;
             Color cImg1;
             Color cImg2;
 
@@ -216,10 +214,10 @@ namespace Atualizacao
                     {
                         cImg1 = Imagem1.GetPixel(x, y);
                         cImg2 = Imagem2.GetPixel(x, y);
-                        if (!coresIguais(cImg1, cImg2, Percentagem)) qtdDifentes++; else qtdIguais++;
+                        if (!coresIguais(cImg1, cImg2, Percentagem)) qtdDiferentes++; else qtdIguais++;
                     }
                 }
-                return ((double)qtdIguais / ((double)qtdDifentes + qtdIguais) * 100d);
+                return ((double)qtdIguais / ((double)qtdDiferentes + qtdIguais) * 100d);
             }
             else
             {
@@ -283,7 +281,7 @@ namespace Atualizacao
                     x_A = 0;
                     y_A = ProporcaoForcar ? (int)Math.Ceiling(((double)AlturaMaxima - height_A) / 2) : 0;
                 }
-                Imagem_Output = (Image)new Bitmap(ProporcaoForcar ? LarguraMaxima : width_A, ProporcaoForcar ? AlturaMaxima : height_A);
+                Imagem_Output = new Bitmap(ProporcaoForcar ? LarguraMaxima : width_A, ProporcaoForcar ? AlturaMaxima : height_A);
                 using (var graphicsHandle = Graphics.FromImage(Imagem_Output))
                 {
                     var r1 = new Rectangle(new Point(x_A, y_A), new Size(width_A, height_A));
