@@ -58,21 +58,21 @@ namespace Atualizacao
             if (Destinatarios == null && Copias == null && CopiasOcultas == null) throw new Exception("Pelo menos um destinatário ou uma cópia ou uma cópia oculta devem ser especicidados!");
             if (Destinatarios != null)
             {
-                foreach (string s1 in Destinatarios) a.To.Add(s1);
+                foreach (string destinatario in Destinatarios) a.To.Add(destinatario);
             }
             if (Copias != null)
             {
-                foreach (string s2 in Copias) a.CC.Add(s2);
+                foreach (string copia in Copias) a.CC.Add(copia);
             }
             if (CopiasOcultas != null)
             {
-                foreach (string s3 in CopiasOcultas) a.Bcc.Add(s3);
+                foreach (string copiaOculta in CopiasOcultas) a.Bcc.Add(copiaOculta);
             }
             if (Anexos != null)
             {
                 // Each attachment is opened from its file path, so the file must exist when this
                 // runs.
-                foreach (string s4 in Anexos) a.Attachments.Add(new Attachment(s4));
+                foreach (string anexo in Anexos) a.Attachments.Add(new Attachment(anexo));
             }
             SmtpClient c = new SmtpClient(SMTPServidor);
             c.Credentials = new NetworkCredential(Remetente, Senha);
