@@ -23,7 +23,7 @@ namespace Atualizacao
         /// Instalar ou atualizar software
         /// </summary>
         /// <param name="PastaPrincipal">Pasta de destino da instalação</param>
-        /// <param name="DependenciasArquivos">Arquivos de dependência relativos, ex: ICSharpCode.PatialSharpZipLib.dll</param>
+        /// <param name="DependenciasArquivos">Arquivos de dependência relativos, ex: ICSharpCode.SharpZipLib.dll</param>
         /// <param name="ZipNomeOuUriCompleta">Ex: Autenticador.rar ou http://www.updates.example/downloads/autenticador/autenticador.rar</param>
         /// <param name="DPIAltoReconfigurar">Configurar o .exe.config para reconhecer de fato o DPI alto</param>
         /// <param name="MinutosCompensacaoDownVerificacao">Compensação de Data GMT</param>
