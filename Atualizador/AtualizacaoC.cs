@@ -38,15 +38,15 @@ namespace Atualizador
             var   retornos = new List<DataTable>();
             // Limited to 15 seconds, unlike the 300-second default of the other calls.
             ScriptExecutar(Autenticacao, Servidor, BancoDados, ref retornos, sql, null, true, 15);
-            DataTable uvrs = retornos.FirstOrDefault();
+            DataTable tabelaVersoes = retornos.FirstOrDefault();
             // Reading the first table assumes the procedure returns at least one result set; an
             // empty list gives null here and then throws.
-            if(uvrs.Rows.Count == 0)
+            if(tabelaVersoes.Rows.Count == 0)
                 return null;
-            DataRow tbvr0 = uvrs.Rows[0];
+            DataRow versaoAtual = tabelaVersoes.Rows[0];
             // Maps each column name to the first row's value, so DBNull values are kept as
             // DBNull.Value.
-            Dictionary<string, object> detalhe = tbvr0.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => tbvr0[c]);
+            Dictionary<string, object> detalhe = versaoAtual.Table.Columns.Cast<DataColumn>().ToDictionary(c => c.ColumnName, c => versaoAtual[c]);
             return detalhe;
         }
         public static void BancoProducaoAcessoRefSalvar(string Autenticacao, string Servidor, string BancoProducao, string BancoAcesso)
@@ -245,10 +245,9 @@ namespace Atualizador
                         #region Executar
                         if(!isRemote)
                         {
-                            DataSet ds1 = new DataSet();
+                            ds = new DataSet();
                             using(var da = new SqlDataAdapter(cmd))
-                                da.Fill(ds1);
-                            ds = ds1;
+                                da.Fill(ds);
                         }
                         else
                         {
