@@ -57,8 +57,8 @@ namespace HTMLForms
             var arquivo = $"{aplicativoDiretorio}recursos\\{HTMLArquivo}";
 
             string htmlArquivoCompletoConteudo = File.ReadAllText(arquivo);
-            htmlArquivoCompletoConteudo = htmlArquivoCompletoConteudo.Replace($"src=\"./", $"src=\"file:///{aplicativoDiretorio.Replace($"\\", $"/")}recursos/");
-            htmlArquivoCompletoConteudo = htmlArquivoCompletoConteudo.Replace($"href=\"./", $"href=\"file:///{aplicativoDiretorio.Replace($"\\", $"/")}recursos/");
+            htmlArquivoCompletoConteudo = htmlArquivoCompletoConteudo.Replace("src=\"./", $"src=\"file:///{aplicativoDiretorio.Replace("\\", "/")}recursos/");
+            htmlArquivoCompletoConteudo = htmlArquivoCompletoConteudo.Replace("href=\"./", $"href=\"file:///{aplicativoDiretorio.Replace("\\", "/")}recursos/");
 
             // The rewritten page goes to a copy in the temporary folder: the original keeps its
             // relative paths, so each load follows the application's folder, which may be read-only.
@@ -139,7 +139,7 @@ namespace HTMLForms
             if (_Navegador.IsDisposed)
                 return;
 
-            var l = _Navegador.Document.InvokeScript(FuncaoNome, Argumentos);
+            _Navegador.Document.InvokeScript(FuncaoNome, Argumentos);
         }
 
         /// <summary>
